@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WildLifeLauncher
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Newtonsoft.Json;
+
+namespace WildLifeLauncher
+{
+    public class ReturnData
+    {
+        public string userID;
+        public int cents;
+        public string fullname;
+    }
+}
