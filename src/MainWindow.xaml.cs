@@ -592,9 +592,9 @@ namespace WildLifeLauncher
 
             DateTime updateMoment = DateTime.Now;
             TimeSpan dt = updateMoment - lastUpdate;
-            if (dt.Milliseconds > 250)
+            if (dt.TotalMilliseconds > 250)
             {
-                long BpS = (currentBytes - lastBytes) / dt.Milliseconds * 1000;
+                long BpS = (currentBytes - lastBytes) / (long)dt.TotalMilliseconds * 1000;
                 lastBytes = currentBytes;
                 lastUpdate = updateMoment;
 
