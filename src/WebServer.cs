@@ -48,14 +48,12 @@ namespace WildLifeLauncher
                 context.Response.ContentType = "text/html; charset=utf-8";
                 context.Response.ContentLength64 = buffer.Length;
                 context.Response.OutputStream.Write(buffer, 0, buffer.Length);
+                context.Response.OutputStream.Close();
             }
             catch (Exception)
             {
                 //A failed answer must not end the program
-            }
-            finally
-            {
-                context.Response.OutputStream.Close();
+                context.Response.Abort();
             }
         }
 

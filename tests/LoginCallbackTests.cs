@@ -10,7 +10,7 @@ namespace WildLifeLauncher.Tests
     public class LoginCallbackTests
     {
         [Fact]
-        public async Task CallbackAnswersWithThePageAndFreesThePortOnStop()
+        public async Task CallbackAnswersWithThePageSurvivesAFailedAnswerAndFreesThePortOnStop()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -21,13 +21,15 @@ namespace WildLifeLauncher.Tests
 
             WebServer ws = new WebServer(request =>
             {
-                receivedCode = request.QueryString["code"];
+                receivedCode = request.QueryString["code"] ?? throw new InvalidOperationException("no code");
                 return "<HTML><BODY><h1>Authorization successful!</h1></BODY></HTML>";
             }, prefix);
             ws.Run();
 
             using (HttpClient client = new HttpClient())
             {
+                //A method that throws must not end the program; the next request is still answered
+                await Record.ExceptionAsync(() => client.GetAsync(prefix));
                 Assert.Equal("<HTML><BODY><h1>Authorization successful!</h1></BODY></HTML>", await client.GetStringAsync(prefix + "?code=abc"));
                 Assert.Equal("abc", receivedCode);
                 Assert.ThrowsAny<Exception>(() => new WebServer(request => "", prefix));
