@@ -223,9 +223,17 @@ namespace WildLifeLauncher
 
         void RefreshUserToken()
         {
-            var content = GET(serverAddress + "/refreshaccesstoken.php?code=" + Uri.EscapeDataString(Properties.Settings.Default.lastRefreshToken));
-            Access access = JsonConvert.DeserializeObject<Access>(content);
-            SetUserAuthorization(access);
+            try
+            {
+                var content = GET(serverAddress + "/refreshaccesstoken.php?code=" + Uri.EscapeDataString(Properties.Settings.Default.lastRefreshToken));
+                Access access = JsonConvert.DeserializeObject<Access>(content);
+                SetUserAuthorization(access);
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(e.Message);
+                authorizationComplete = true;
+            }
         }
 
         private static void SetUserAuthorization(Access access)
