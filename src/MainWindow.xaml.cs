@@ -476,13 +476,14 @@ namespace WildLifeLauncher
                         string firstEntryName = "";
                         await Task.Run(() =>
                         {
-                            var archive = System.IO.Compression.ZipFile.OpenRead(Properties.Settings.Default.lastOutputPath + "\\WildLifeBuild.zip");
-                            firstEntryName = archive.Entries[0].ToString();
-                            if (Directory.Exists(Properties.Settings.Default.lastOutputPath + "\\" + firstEntryName))
+                            using (var archive = System.IO.Compression.ZipFile.OpenRead(Properties.Settings.Default.lastOutputPath + "\\WildLifeBuild.zip"))
                             {
-                                DeleteDirectory(Properties.Settings.Default.lastOutputPath + "\\" + firstEntryName);
+                                firstEntryName = archive.Entries[0].ToString();
+                                if (Directory.Exists(Properties.Settings.Default.lastOutputPath + "\\" + firstEntryName))
+                                {
+                                    DeleteDirectory(Properties.Settings.Default.lastOutputPath + "\\" + firstEntryName);
+                                }
                             }
-                            archive.Dispose();
                             System.IO.Compression.ZipFile.ExtractToDirectory(Properties.Settings.Default.lastOutputPath + "\\WildLifeBuild.zip", Properties.Settings.Default.lastOutputPath);
                             string path = Properties.Settings.Default.lastOutputPath + "\\" + firstEntryName + "\\WindowsNoEditor\\WildLifeC\\Content\\Paks";
                             if (Directory.Exists(path))
