@@ -118,6 +118,7 @@ namespace WildLifeLauncher
         void StartAuthorization()
         {
             authorizationComplete = false;
+            authorizationTimer.Tick -= CheckAuthorizationComplete;
             authorizationTimer.Tick += CheckAuthorizationComplete;
             authorizationTimer.Interval = new TimeSpan(0, 0, 1);
             authorizationTimer.Start();
