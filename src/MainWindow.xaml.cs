@@ -362,7 +362,14 @@ namespace WildLifeLauncher
         //BuildInteractions
         private void BuildButtonPublic_Click(object sender, RoutedEventArgs e)
         {
-            DownloadFile(serverAddress + "/downloadbuild.php?buildcode=public" + "&buildversion=" + PublicBuildVersionsComboBox.SelectedIndex + "&code=" + Uri.EscapeDataString(Properties.Settings.Default.lastAccessToken));
+            if (BuildButtonPublic.Content.ToString() == "Visit Patreon")
+            {
+                Process.Start("https://www.patreon.com/join/creator");
+            }
+            else
+            {
+                DownloadFile(serverAddress + "/downloadbuild.php?buildcode=public" + "&buildversion=" + PublicBuildVersionsComboBox.SelectedIndex + "&code=" + Uri.EscapeDataString(Properties.Settings.Default.lastAccessToken));
+            }
         }
 
         private void BuildButtonTen_Click(object sender, RoutedEventArgs e)
