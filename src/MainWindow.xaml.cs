@@ -644,12 +644,11 @@ namespace WildLifeLauncher
         {
             string content = "";
             var request = WebRequest.Create(url);
-            var response = request.GetResponse();
+            using (var response = request.GetResponse())
             using (Stream dataStream = response.GetResponseStream())
             {
                 content = new StreamReader(dataStream).ReadToEnd();
             }
-            response.Close();
 
             return content;
         }
