@@ -756,16 +756,16 @@ namespace WildLifeLauncher
 
         private void LaunchButton_Click(object sender, RoutedEventArgs e)
         {
-            if (Properties.Settings.Default.lastOutputPath.Length > 0 && LocalBuildsBomboBox.SelectedIndex != -1)
+            if (Properties.Settings.Default.lastOutputPath.Length > 0 && LocalBuildsComboBox.SelectedIndex != -1)
             {
-                string exePath = Properties.Settings.Default.lastOutputPath + "\\" + LocalBuildsBomboBox.SelectedItem.ToString() + "/WindowsNoEditor/WildLifeC.exe";
+                string exePath = Properties.Settings.Default.lastOutputPath + "\\" + LocalBuildsComboBox.SelectedItem.ToString() + "/WindowsNoEditor/WildLifeC.exe";
                 if (File.Exists(exePath))
                 {
                     Process.Start(exePath);
                 }
                 else
                 {
-                    exePath = Properties.Settings.Default.lastOutputPath + "\\" + LocalBuildsBomboBox.SelectedItem.ToString() + "/Windows/WildLifeC.exe";
+                    exePath = Properties.Settings.Default.lastOutputPath + "\\" + LocalBuildsComboBox.SelectedItem.ToString() + "/Windows/WildLifeC.exe";
                     if (File.Exists(exePath))
                     {
                         Process.Start(exePath);
@@ -807,8 +807,8 @@ namespace WildLifeLauncher
             folders = computed.ToArray();
             Array.Sort(folders, StringComparer.CurrentCulture);
             Array.Reverse(folders);
-            LocalBuildsBomboBox.ItemsSource = folders;
-            LocalBuildsBomboBox.SelectedIndex = folders.Length > 0 ? 0 : -1;
+            LocalBuildsComboBox.ItemsSource = folders;
+            LocalBuildsComboBox.SelectedIndex = folders.Length > 0 ? 0 : -1;
             LaunchButton.IsEnabled = folders.Length > 0 ? true : false;
         }
 
