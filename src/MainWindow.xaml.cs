@@ -327,7 +327,7 @@ namespace WildLifeLauncher
         {
             if (amountCents >= 1000)
             {
-                BuildButtonTen.IsEnabled = TierTwoBuildVersionsComboBox.SelectedIndex >= 0 ? true : false;
+                BuildButtonTen.IsEnabled = TierTwoBuildVersionsComboBox.SelectedIndex >= 0;
                 BuildButtonTen.Foreground = BuildButtonTen.IsEnabled ? enabledBrush : disabledBrush;
             }
             else
@@ -338,7 +338,7 @@ namespace WildLifeLauncher
 
             if (amountCents >= 2500)
             {
-                BuildButtonTest.IsEnabled = TestBuildVersionsComboBox.SelectedIndex >= 0 ? true : false;
+                BuildButtonTest.IsEnabled = TestBuildVersionsComboBox.SelectedIndex >= 0;
                 BuildButtonTest.Foreground = BuildButtonTest.IsEnabled ? enabledBrush : disabledBrush;
             }
             else
@@ -809,7 +809,7 @@ namespace WildLifeLauncher
             Array.Reverse(folders);
             LocalBuildsComboBox.ItemsSource = folders;
             LocalBuildsComboBox.SelectedIndex = folders.Length > 0 ? 0 : -1;
-            LaunchButton.IsEnabled = folders.Length > 0 ? true : false;
+            LaunchButton.IsEnabled = folders.Length > 0;
         }
 
         private void SetDownloadPathButton_Click(object sender, RoutedEventArgs e)
